@@ -127,6 +127,7 @@ namespace ELRONEX.Integration
             DynamicEntity crmEntity = new DynamicEntity(crmEntityName);
             // new Guid throws FormatException when crm_id is not Guid text.
             Guid crmID = new Guid(CrmRecord.Attribute("crm_id").Value);
+            Guid lookupCrmId = Guid.Empty;
 
             foreach (XElement CrmElement in CrmRecord.Elements())
             {
@@ -137,11 +138,11 @@ namespace ELRONEX.Integration
                 else if (CrmElement.Name == "lookup")
                 {
                     //  CrmGuidLookup, if do not find record, search attribute skip it?
-                    crmID = CrmGuidLookup(CrmElement.Attribute("entity_name").Value,
+                    lookupCrmId = CrmGuidLookup(CrmElement.Attribute("entity_name").Value,
                         CrmElement.Attribute("search").Value, CrmElement.Attribute("search_key").Value,
                         CrmElement, crmService);
                     //  CrmLookup...
-                    crmEntity = BuildDynEntity(crmEntity, CrmElement.Attribute("crm_name").Value, crmID.ToString(), "LookupProperty", CrmElement.Attribute("entity_name").Value);
+                    crmEntity = BuildDynEntity(crmEntity, CrmElement.Attribute("crm_name").Value, lookupCrmId.ToString(), "LookupProperty", CrmElement.Attribute("entity_name").Value);
                 }
                 else if (CrmElement.Name == "search")
                 {

@@ -2,13 +2,7 @@
 using System;
 using System.ComponentModel.Design;
 using System.Linq;
-using System.Workflow.ComponentModel.Compiler;
-using System.Workflow.ComponentModel.Serialization;
 using System.Workflow.ComponentModel;
-using System.Workflow.ComponentModel.Design;
-using System.Workflow.Runtime;
-using System.Workflow.Activities;
-using System.Workflow.Activities.Rules;
 using System.Xml.Linq;
 
 using Microsoft.Crm.Workflow;

@@ -1,19 +1,23 @@
 using System;
 using System.Collections.Generic;
+using System.Collections.Specialized;
 using System.Text;
 using System.Net;
 using System.IO;
+using System.Linq;
+using System.Security.Cryptography;
 
 using System.Web;
 
 namespace ELRONEX.SocialNetworking
 {
     /// <summary>
-    /// Wraps REST calls to twitter.com that use HTTP Basic credentials held in TwitterCreds. Each
-    /// GET or POST clears that credential, so SetCredentials must be called again before every
-    /// request.
+    /// Wraps REST calls to the Twitter service at TWITTER_URL (https://twitter.com when unset).
+    /// While an OAuth access token is held every request is signed with it and sent through
+    /// CallURL. Otherwise requests use HTTP Basic credentials held in TwitterCreds; each GET or
+    /// POST clears that credential, so SetCredentials must be called again before every request.
     /// </summary>
-    internal class original_meldaza
+    internal class meldaza
     {
         #region === Twitter API Enums ===
         private enum TwitterObject
@@ -37,11 +41,18 @@ namespace ELRONEX.SocialNetworking
         }
 
         private CredentialCache TwitterCreds = new CredentialCache();
+
+        // OAuth 1.0a values; OAuthAccessToken is null while requests use Basic credentials.
+        private string OAuthConsumerKey;
+        private string OAuthConsumerSecret;
+        private string OAuthAccessToken;
+        private string OAuthAccessTokenSecret;
         #endregion
 
         #region === Twitter API URLs ===
-        protected const string TwitterAPIbaseURL = "https://twitter.com/{0}/{1}.{3}";
-        protected const string TwitterAPIuserURL = "https://twitter.com/{0}/{1}/{2}.{3}";
+        protected static readonly string TwitterURL = Environment.GetEnvironmentVariable("TWITTER_URL") ?? "https://twitter.com";
+        protected static readonly string TwitterAPIbaseURL = TwitterURL + "/{0}/{1}.{3}";
+        protected static readonly string TwitterAPIuserURL = TwitterURL + "/{0}/{1}/{2}.{3}";
         #endregion
 
         #region === Additonal ===
@@ -65,11 +76,12 @@ namespace ELRONEX.SocialNetworking
 
         public bool SetCredentials(string _username, string _password)
         {
+            OAuthAccessToken = null;
             try
             {
                 // CredentialCache.Add throws ArgumentException when a Basic entry for this URI
                 // already exists. That happens when a previous request threw before its cleanup.
-                TwitterCreds.Add(new Uri("https://twitter.com"), "Basic", new NetworkCredential(_username, _password));
+                TwitterCreds.Add(new Uri(TwitterURL), "Basic", new NetworkCredential(_username, _password));
             }
             catch (ArgumentException)
             {
@@ -79,8 +91,36 @@ namespace ELRONEX.SocialNetworking
                 {
                     return false;
                 }
-                TwitterCreds.Remove(new Uri("https://twitter.com"), "Basic");
-                TwitterCreds.Add(new Uri("https://twitter.com"), "Basic", new NetworkCredential(_username, _password));
+                TwitterCreds.Remove(new Uri(TwitterURL), "Basic");
+                TwitterCreds.Add(new Uri(TwitterURL), "Basic", new NetworkCredential(_username, _password));
+            }
+            return true;
+        }
+
+        /// <summary>
+        /// Keeps the consumer key and secret, and Token with TokenSecret as the access token. With
+        /// no Token, an authorised request token (OAuthToken) and its Pin are exchanged at
+        /// oauth/access_token for one. Returns whether a consumer key and an access token are held.
+        /// </summary>
+        public bool SetCredentials(string _consumerKey, string _consumerSecret, string _pin, string _token, string _tokenSecret, string _oauthToken)
+        {
+            OAuthConsumerKey = _consumerKey;
+            OAuthConsumerSecret = _consumerSecret;
+            OAuthAccessToken = _token;
+            OAuthAccessTokenSecret = _tokenSecret;
+            if (string.IsNullOrEmpty(_token) && !string.IsNullOrEmpty(_oauthToken) && !string.IsNullOrEmpty(_pin))
+            {
+                // The request token's secret is not kept, so the exchange is signed with an empty one.
+                OAuthAccessToken = _oauthToken;
+                OAuthAccessTokenSecret = string.Empty;
+                NameValueCollection accessToken = HttpUtility.ParseQueryString(SendRequest(new Uri(TwitterURL + "/oauth/access_token"), null, TwitterRequest.POST.ToString(), "oauth_verifier=" + Uri.EscapeDataString(_pin)));
+                OAuthAccessToken = accessToken["oauth_token"];
+                OAuthAccessTokenSecret = accessToken["oauth_token_secret"];
+            }
+            if (string.IsNullOrEmpty(OAuthConsumerKey) || string.IsNullOrEmpty(OAuthAccessToken))
+            {
+                OAuthAccessToken = null;
+                return false;
             }
             return true;
         }
@@ -176,6 +216,12 @@ namespace ELRONEX.SocialNetworking
             return SendRequest(updatesURL, TwitterCreds, TwitterRequest.POST.ToString(), string.Format("status={0}&source={1}", _announcement, _source));
         }
 
+        public string Update(string _announcement)
+        {
+            Uri updatesURL = new Uri(getURL(TwitterObject.statuses.ToString(), TwitterMethods.update.ToString(), null, TwitterResponseFormat.xml.ToString()));
+            return SendRequest(updatesURL, TwitterCreds, TwitterRequest.POST.ToString(), "status=" + Uri.EscapeDataString(_announcement));
+        }
+
         #endregion
 
         #region === Internal Functions ===
@@ -198,6 +244,10 @@ namespace ELRONEX.SocialNetworking
 
         private string SendRequest(Uri _URL, CredentialCache _creds, string _type, string _message)
         {
+            if (OAuthAccessToken != null)
+            {
+                return SendOAuthRequest(_URL, _type, _message);
+            }
 
             string TwitterResponse = string.Empty;
 
@@ -227,7 +277,7 @@ namespace ELRONEX.SocialNetworking
                     }
                     // Reached only after the body was read. On a thrown exception the credential
                     // stays cached, and the next SetCredentials replaces it.
-                    TwitterCreds.Remove(new Uri("https://twitter.com"), "Basic");
+                    TwitterCreds.Remove(new Uri(TwitterURL), "Basic");
                     sendrequest.Dispose();
                     return TwitterResponse;
                 case "POST":
@@ -257,14 +307,46 @@ namespace ELRONEX.SocialNetworking
                         postrequest = null;
                         twitterres.Close();
                     }
-                    TwitterCreds.Remove(new Uri("https://twitter.com"), "Basic");
+                    TwitterCreds.Remove(new Uri(TwitterURL), "Basic");
                     return TwitterResponse;
                 default:
                     // Any request type other than GET or POST sends nothing and returns an empty
                     // string.
-                    TwitterCreds.Remove(new Uri("https://twitter.com"), "Basic");
+                    TwitterCreds.Remove(new Uri(TwitterURL), "Basic");
                     return "";
             }
+        }
+
+        /// <summary>
+        /// Signs the request with OAuth 1.0a, HMAC-SHA1, over the method, the URL without its query
+        /// and every query, body and oauth parameter, and sends it through CallURL: for GET the
+        /// parameters go in the query, for POST in the body.
+        /// </summary>
+        private string SendOAuthRequest(Uri _URL, string _type, string _message)
+        {
+            NameValueCollection parameters = HttpUtility.ParseQueryString(_URL.Query);
+            parameters.Add(HttpUtility.ParseQueryString(_message ?? string.Empty));
+            parameters.Add("oauth_consumer_key", OAuthConsumerKey);
+            parameters.Add("oauth_nonce", Guid.NewGuid().ToString("N"));
+            parameters.Add("oauth_signature_method", "HMAC-SHA1");
+            parameters.Add("oauth_timestamp", DateTimeOffset.UtcNow.ToUnixTimeSeconds().ToString());
+            parameters.Add("oauth_token", OAuthAccessToken);
+            parameters.Add("oauth_version", "1.0");
+
+            // The names are unique here, so sorting by the encoded name orders every pair.
+            string baseURL = _URL.GetLeftPart(UriPartial.Path);
+            string normalized = string.Join("&", parameters.AllKeys.OrderBy(name => Uri.EscapeDataString(name), StringComparer.Ordinal).Select(name => Uri.EscapeDataString(name) + "=" + Uri.EscapeDataString(parameters[name])));
+            string signatureBase = _type + "&" + Uri.EscapeDataString(baseURL) + "&" + Uri.EscapeDataString(normalized);
+            using (HMACSHA1 hmac = new HMACSHA1(Encoding.ASCII.GetBytes(Uri.EscapeDataString(OAuthConsumerSecret ?? string.Empty) + "&" + Uri.EscapeDataString(OAuthAccessTokenSecret ?? string.Empty))))
+            {
+                normalized += "&oauth_signature=" + Uri.EscapeDataString(Convert.ToBase64String(hmac.ComputeHash(Encoding.ASCII.GetBytes(signatureBase))));
+            }
+
+            if (_type == TwitterRequest.GET.ToString())
+            {
+                return new CallURL().SendRequest(baseURL + "?" + normalized, null, _type, null);
+            }
+            return new CallURL().SendRequest(_URL.AbsoluteUri, null, _type, normalized);
         }
 
         private string ErrorReporter()
