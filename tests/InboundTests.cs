@@ -1,4 +1,6 @@
+using System;
 using System.Linq;
+using System.Xml.Linq;
 using ELRONEX.Integration;
 using Microsoft.Crm.Sdk;
 using Microsoft.Crm.SdkTypeProxy;
@@ -38,8 +40,10 @@ public class InboundTests
         Assert.Equal(3, ((CrmNumber)contact["numberofchildren"]).Value);
         Assert.Equal("2026-12-14T12:05:00", ((CrmDateTime)contact["birthdate"]).Value);
 
-        inbound.CrmTransaction(crmService, Records("contact", "<record crm_id='" + contact["contactid"] + "'>" + Attrib("nickname", "StringProperty", "robert") + "</record>"));
+        inbound.CrmTransaction(crmService, Records("contact", "<record crm_id='" + contact["contactid"] + "'>" + Attrib("nickname", "StringProperty", "robert")
+            + Attrib("masterid", "LookupProperty", contact["contactid"].ToString()) + "</record>"));
         Assert.Equal("robert", Assert.Single(crmService.Records)["nickname"]);
+        Assert.Equal("contact", ((Lookup)contact["masterid"]).type);
     }
 
     [Fact]
@@ -66,5 +70,7 @@ public class InboundTests
         Assert.Equal("first, edited", replies[0]["meldaza_text"]);
         Assert.Equal(contact["contactid"].ToString(), replies[0]["meldaza_contactid"].ToString());
         Assert.Equal(3, crmService.Records.Count);
+
+        Assert.Equal(Guid.Empty, inbound.CrmGuidLookup("contact", "nickname", "carol", new XElement("lookup"), crmService));
     }
 }

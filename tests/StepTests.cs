@@ -31,6 +31,11 @@ public class StepTests
         Status posted = Twitter.Statuses.Last();
         Assert.Equal(("alice", "Open 9 & 5, 100% sure"), (posted.ScreenName, posted.Text));
         Assert.Equal(posted.Id.ToString(), crmService.Records.Single(r => r.Name == "meldaza_announcement")["meldaza_statusid"]);
+
+        meldaza twitter = new meldaza();
+        twitter.SetCredentials("consumer-key", "consumer-secret", null, "access-token", "access-secret", null);
+        twitter.Update("1+1=2 & more", "web");
+        Assert.Equal("1+1=2 & more", Twitter.Statuses.Last().Text);
     }
 
     [Fact]
@@ -61,6 +66,12 @@ public class StepTests
         Assert.Equal(new[] { "bob", "carol" }, crmService.Records.Where(r => r.Name == "contact").Select(r => (string)r["nickname"]).OrderBy(n => n));
 
         Assert.Equal(newest, Program.Run(Program.CreateCrm(), new GetReplies { LastId = newest, UserName = "alice", Password = "secret", Token = "access-token", TokenSecret = "access-secret" }));
+
+        // A later page that fails keeps LastId, and no page is mapped twice.
+        Twitter.Missing.Add("/statuses/replies.xml?since_id=" + lastId + "&page=2");
+        CrmService failed = Program.CreateCrm();
+        Assert.Equal(lastId, Program.Run(failed, new GetReplies { LastId = lastId, UserName = "alice", Password = "secret", Token = "access-token", TokenSecret = "access-secret" }));
+        Assert.DoesNotContain(failed.Records, r => r.Name == "meldaza_reply");
     }
 
     [Fact]

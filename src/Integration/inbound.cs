@@ -133,7 +133,7 @@ namespace ELRONEX.Integration
             {
                 if (CrmElement.Name == "attrib")
                 {
-                    crmEntity = BuildDynEntity(crmEntity, CrmElement.Attribute("crm_name").Value, CrmElement.Value, CrmElement.Attribute("crm_type").Value, crmEntity.GetType().ToString());
+                    crmEntity = BuildDynEntity(crmEntity, CrmElement.Attribute("crm_name").Value, CrmElement.Value, CrmElement.Attribute("crm_type").Value, crmEntityName);
                 }
                 else if (CrmElement.Name == "lookup")
                 {
@@ -218,7 +218,7 @@ namespace ELRONEX.Integration
             }
             else
             {
-                if (lookup.Attribute("action").Value == "CreateIfAbsent")
+                if ((string)lookup.Attribute("action") == "CreateIfAbsent")
                 {
                     // The lookup element serves as the record, so its attrib children become the
                     // new fields and nested lookups resolve the same way.

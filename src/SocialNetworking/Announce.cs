@@ -241,8 +241,7 @@ namespace ELRONEX.SocialNetworking
                 response = XDocument.Parse(replyResponse);
 
                 //  Transform the twitter response into CRM records and create or update them.
-                inbound.CrmTransaction(crmService, elronex_transformation.Transform(replyResponse, getRepliesSettings, debug));
-                ReturnStatus = "Success";
+                ReturnStatus = inbound.CrmTransaction(crmService, elronex_transformation.Transform(replyResponse, getRepliesSettings, debug)) ? "Success" : "Fail";
             }
             else
             {

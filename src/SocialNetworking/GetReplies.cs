@@ -257,26 +257,18 @@ namespace ELRONEX.SocialNetworking
             catch (ArgumentNullException )
             {
                 // Only these three exceptions are caught, so an XmlException from a non-XML page
-                // leaves the step. Once a page is kept, its id and the kept pages survive a
-                // failure on a later page.
-                if (replyResponseListString.Count == 0)
-                {
-                    returnLastId = LastId;
-                }
+                // leaves the step. A failure on a later page also returns LastId and drops the
+                // kept pages, so the next run fetches and maps every page once.
+                returnLastId = LastId;
+                replyResponseListString.Clear();
             }
             catch (NullReferenceException )
             {
-                if (replyResponseListString.Count == 0)
-                {
-                    returnLastId = LastId;
-                }
+                returnLastId = LastId;
             }
             catch (InvalidOperationException )
             {
-                if (replyResponseListString.Count == 0)
-                {
-                    returnLastId = LastId;
-                }
+                returnLastId = LastId;
             }
 
             //  Transform each page of replies into CRM records.
@@ -284,12 +276,15 @@ namespace ELRONEX.SocialNetworking
             {
                 try
                 {
-                    // Pages are mapped in fetch order. If one fails, the loop stops and LastId is
+                    // Pages are mapped in fetch order. If one throws, the loop stops and LastId is
                     // returned unchanged, so the next run fetches and maps the already written
-                    // pages again.
+                    // pages again. A page the mapper refuses also returns LastId.
                     for (int ctr = 0; ctr < replyResponseListString.Count; ctr++)
                     {
-                        inbound.CrmTransaction(crmService, elronex_transformation.Transform(replyResponseListString[ctr], getRepliesSettings, debug));
+                        if (!inbound.CrmTransaction(crmService, elronex_transformation.Transform(replyResponseListString[ctr], getRepliesSettings, debug)))
+                        {
+                            returnLastId = LastId;
+                        }
                     }
                 }
                 catch (NullReferenceException ) 

@@ -211,9 +211,8 @@ namespace ELRONEX.SocialNetworking
         public string Update(string _announcement, string _source)
         {
             Uri updatesURL = new Uri(getURL(TwitterObject.statuses.ToString(), TwitterMethods.update.ToString(), null, TwitterResponseFormat.xml.ToString()));
-            // The body is a form post built by plain formatting, with the two values inserted as
-            // given.
-            return SendRequest(updatesURL, TwitterCreds, TwitterRequest.POST.ToString(), string.Format("status={0}&source={1}", _announcement, _source));
+            // The body is a form post, with the two values form-encoded.
+            return SendRequest(updatesURL, TwitterCreds, TwitterRequest.POST.ToString(), string.Format("status={0}&source={1}", Uri.EscapeDataString(_announcement), Uri.EscapeDataString(_source)));
         }
 
         public string Update(string _announcement)
