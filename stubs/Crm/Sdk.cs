@@ -98,10 +98,17 @@ namespace Microsoft.Crm.Sdk
         public abstract object BoxedValue { get; }
     }
 
-    public class StringProperty : Property
+    /// <summary>
+    /// A property whose value is one T; each typed property of the SDK is one of these.
+    /// </summary>
+    public abstract class Property<T> : Property
     {
-        public string Value;
+        public T Value;
         public override object BoxedValue { get { return Value; } }
+    }
+
+    public class StringProperty : Property<string>
+    {
     }
 
     public class CrmBoolean
@@ -110,10 +117,8 @@ namespace Microsoft.Crm.Sdk
         public override string ToString() { return Value.ToString(); }
     }
 
-    public class CrmBooleanProperty : Property
+    public class CrmBooleanProperty : Property<CrmBoolean>
     {
-        public CrmBoolean Value;
-        public override object BoxedValue { get { return Value; } }
     }
 
     public class CrmNumber
@@ -122,10 +127,8 @@ namespace Microsoft.Crm.Sdk
         public override string ToString() { return Value.ToString(); }
     }
 
-    public class CrmNumberProperty : Property
+    public class CrmNumberProperty : Property<CrmNumber>
     {
-        public CrmNumber Value;
-        public override object BoxedValue { get { return Value; } }
     }
 
     public class CrmDateTime
@@ -134,10 +137,8 @@ namespace Microsoft.Crm.Sdk
         public override string ToString() { return Value; }
     }
 
-    public class CrmDateTimeProperty : Property
+    public class CrmDateTimeProperty : Property<CrmDateTime>
     {
-        public CrmDateTime Value;
-        public override object BoxedValue { get { return Value; } }
     }
 
     public class Lookup
@@ -147,10 +148,8 @@ namespace Microsoft.Crm.Sdk
         public override string ToString() { return Value.ToString(); }
     }
 
-    public class LookupProperty : Property
+    public class LookupProperty : Property<Lookup>
     {
-        public Lookup Value;
-        public override object BoxedValue { get { return Value; } }
     }
 
     public class Key
@@ -165,16 +164,12 @@ namespace Microsoft.Crm.Sdk
         public override string ToString() { return Value.ToString(); }
     }
 
-    public class KeyProperty : Property
+    public class KeyProperty : Property<Key>
     {
-        public Key Value;
-
         public KeyProperty(string name, Key value)
         {
             Name = name;
             Value = value;
         }
-
-        public override object BoxedValue { get { return Value; } }
     }
 }
