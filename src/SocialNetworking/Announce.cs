@@ -179,7 +179,7 @@ namespace ELRONEX.SocialNetworking
 
             //  Define some variables to store configuration information required to access the 
             //  twitter Rest API.
-            string getRepliesSettings = string.Empty;
+            string updateSettings = string.Empty;
             string consumerKey = string.Empty;
             string consumerSecret = string.Empty;
 
@@ -191,10 +191,10 @@ namespace ELRONEX.SocialNetworking
             try
             {
                 //  Get configuration information for the update operation.
-                DynamicEntity replies = inbound.CrmSearch("elronex_integrationconfiguration", "elronex_name", "Twitter.Update", cSet, crmService);
+                DynamicEntity update = inbound.CrmSearch("elronex_integrationconfiguration", "elronex_name", "Twitter.Update", cSet, crmService);
                 // This string is a format template whose {0} is filled with the calling record's
                 // id further down, so literal braces in it must be doubled.
-                getRepliesSettings = replies["elronex_configstring"].ToString();
+                updateSettings = update["elronex_configstring"].ToString();
 
                 //  Get configuration information for the entirety of the Twitter REST application.
                 DynamicEntity twitter = inbound.CrmSearch("elronex_integrationconfiguration", "elronex_name", "Twitter.ApplicationParameters", cSet, crmService);
@@ -212,7 +212,7 @@ namespace ELRONEX.SocialNetworking
             }
 
             //  Finalize the configuration of the REST call...
-            getRepliesSettings = string.Format(getRepliesSettings, crmRecordGuidString);
+            updateSettings = string.Format(updateSettings, crmRecordGuidString);
 
             //  Set debug flags as defined...
             bool debug;
@@ -234,21 +234,21 @@ namespace ELRONEX.SocialNetworking
             // or written to CRM.
             if (twitter4ELRONEX.SetCredentials(consumerKey, consumerSecret, Pin, Token, TokenSecret, OAuthToken))
             {
-                string replyResponse = twitter4ELRONEX.Update(Announcement);
+                string updateResponse = twitter4ELRONEX.Update(Announcement);
 
                 // A reply that is not XML throws XmlException here, before the mapping runs, so no
                 // CRM records are written for it.
-                response = XDocument.Parse(replyResponse);
+                response = XDocument.Parse(updateResponse);
 
                 //  Transform the twitter response into CRM records and create or update them.
-                ReturnStatus = inbound.CrmTransaction(crmService, elronex_transformation.Transform(replyResponse, getRepliesSettings, debug)) ? "Success" : "Fail";
+                ReturnStatus = inbound.CrmTransaction(crmService, elronex_transformation.Transform(updateResponse, updateSettings, debug)) ? "Success" : "Fail";
             }
             else
             {
                 ReturnStatus = "Fail";
             }
 
-            getRepliesSettings = null;
+            updateSettings = null;
             response = null;
             return base.Execute(executionContext);
         }
