@@ -65,8 +65,7 @@ namespace ELRONEX.SocialNetworking
             // credential once the request completes.
             if (SetCredentials(_username, _password))
             {
-                string result = SendRequest(VerifyURL, TwitterCreds, TwitterRequest.GET.ToString());
-                return result;
+                return SendRequest(VerifyURL, TwitterCreds, TwitterRequest.GET.ToString());
             }
             else
             {
@@ -131,8 +130,7 @@ namespace ELRONEX.SocialNetworking
         {
             Uri followersURL = new Uri(getURL(TwitterObject.followers.ToString(), TwitterMethods.ids.ToString(), _user, TwitterResponseFormat.xml.ToString()));
 
-            string result = SendRequest(followersURL, TwitterCreds, TwitterRequest.GET.ToString());
-            return result;
+            return SendRequest(followersURL, TwitterCreds, TwitterRequest.GET.ToString());
         }
 
         public string GetFollowersStatus(string _user)
@@ -146,16 +144,14 @@ namespace ELRONEX.SocialNetworking
             // "xml?page=2".
             Uri followersStatusURL = new Uri(getURL(TwitterObject.statuses.ToString(), TwitterMethods.followers.ToString(), _user, string.Format("{0}?page={1}", TwitterResponseFormat.xml.ToString(), _page)));
 
-            string result = SendRequest(followersStatusURL, TwitterCreds, TwitterRequest.GET.ToString());
-            return result;
+            return SendRequest(followersStatusURL, TwitterCreds, TwitterRequest.GET.ToString());
         }
 
         public string GetFriends(string _user)
         {
             Uri friendsURL = new Uri(getURL(TwitterObject.friends.ToString(), TwitterMethods.ids.ToString(), _user, TwitterResponseFormat.xml.ToString()));
 
-            string result = SendRequest(friendsURL, TwitterCreds, TwitterRequest.GET.ToString());
-            return result;
+            return SendRequest(friendsURL, TwitterCreds, TwitterRequest.GET.ToString());
         }
 
         public string GetFriendsStatus(string _user)
@@ -167,8 +163,7 @@ namespace ELRONEX.SocialNetworking
         {
             Uri friendsStatusURL = new Uri(getURL(TwitterObject.statuses.ToString(), TwitterMethods.friends.ToString(), _user, string.Format("{0}?page={1}", TwitterResponseFormat.xml.ToString(),_page)));
 
-            string result = SendRequest(friendsStatusURL, TwitterCreds, TwitterRequest.GET.ToString());
-            return result;
+            return SendRequest(friendsStatusURL, TwitterCreds, TwitterRequest.GET.ToString());
         }
 
         public string GetReplies()
@@ -184,10 +179,9 @@ namespace ELRONEX.SocialNetworking
 
         public string GetReplies(string _id, string _page)
         {
-            Uri updatesURL = new Uri(getURL(TwitterObject.statuses.ToString(), TwitterMethods.replies.ToString(), null, string.Format("{0}?since_id={1}&page={2}", TwitterResponseFormat.xml.ToString(), _id, _page)));
+            Uri repliesURL = new Uri(getURL(TwitterObject.statuses.ToString(), TwitterMethods.replies.ToString(), null, string.Format("{0}?since_id={1}&page={2}", TwitterResponseFormat.xml.ToString(), _id, _page)));
 
-            string result = SendRequest(updatesURL, TwitterCreds, TwitterRequest.GET.ToString());
-            return result;
+            return SendRequest(repliesURL, TwitterCreds, TwitterRequest.GET.ToString());
         }
 
         public string GetUpdates()
@@ -202,8 +196,7 @@ namespace ELRONEX.SocialNetworking
             // value.
             Uri updatesURL = new Uri(getURL(TwitterObject.statuses.ToString(), TwitterMethods.user_timeline.ToString(), null, string.Format("{0}?since_id={1}", TwitterResponseFormat.xml.ToString(), _id)));
 
-            string result = SendRequest(updatesURL, TwitterCreds, TwitterRequest.GET.ToString());
-            return result;
+            return SendRequest(updatesURL, TwitterCreds, TwitterRequest.GET.ToString());
         }
 
 
